@@ -392,7 +392,8 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
         unsafe void _Dispose()
         {
             // The pointer is copied to a local before the null test and the two calls, so the
-            // shutdown and delete act on one object. The field itself is not cleared afterwards.
+            // shutdown and delete act on one object. The field is cleared afterwards, so a second
+            // call finds null and does not free the memory again.
             Unmanaged2.ClientObj* pClientObj = clientObj;
             if (pClientObj != null)
             {
@@ -400,6 +401,7 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
                 // memory is still valid.
                 pClientObj->Shutdown();
                 Unmanaged2.ClientObj.delete(pClientObj);
+                clientObj = null;
             }
             // Only the disposing path removes the object from the static table; the finalizer path
             // leaves the table alone. An object still held in the table is reachable from a static
@@ -416,6 +418,7 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
             {
                 pClientObj->Shutdown();
                 Unmanaged2.ClientObj.delete(pClientObj);
+                clientObj = null;
             }
         }
 
