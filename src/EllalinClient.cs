@@ -191,8 +191,8 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
         }
 
         /// <summary>
-        /// This table is static and shared by all instances, so an index into it stays valid only
-        /// until an entry is removed and the later entries shift down.
+        /// This table is static and shared by all instances.  A disposed entry is set to null
+        /// rather than removed, so the index each unmanaged object holds stays valid.
         /// </summary>
         static readonly System.Collections.ArrayList clientObjTable =
             new System.Collections.ArrayList();
@@ -405,8 +405,11 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
             }
             // Only the disposing path removes the object from the static table; the finalizer path
             // leaves the table alone. An object still held in the table is reachable from a static
-            // root and cannot be collected, so it is never finalized while it stays listed.
-            clientObjTable.Remove(this);
+            // root and cannot be collected, so it is never finalized while it stays listed. Its
+            // entry is set to null rather than taken out, so the later entries keep their indexes.
+            int index = clientObjTable.IndexOf(this);
+            if (index >= 0)
+                clientObjTable[index] = null;
         }
 
         unsafe void _Finalize()

@@ -120,7 +120,10 @@ public class ClientObjTests
     public void StatusEventsReachOnlyTheClientsThatAskForThem()
     {
         using RemoteControlServer server = Serve("true");
+        ClientObj gone = new ClientObj("127.0.0.1", server.Port);
         using ClientObj watcher = Open(server), other = Open(server);
+        // disposing an earlier client leaves the later ones' events where they belong
+        gone.Dispose();
         List<int> seen = new List<int>(), otherSeen = new List<int>();
         ManualResetEventSlim got = new ManualResetEventSlim();
         watcher.OnStatusCallback += status => { seen.Add(status); got.Set(); };
