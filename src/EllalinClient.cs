@@ -175,19 +175,19 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
         /// <summary>
         /// Client application handler event for the StatusCallback event.
         /// </summary>
-        public delegate void StatusCallbackEventHandler(int p0);
+        public delegate void StatusCallbackEventHandler(int status);
         /// <summary>
         /// The property that represents the StatusCallback event for ClientObj clients.
         /// </summary>
         public event StatusCallbackEventHandler OnStatusCallback;
 
-        protected void raise_OnStatusCallback(int value0)
+        protected void raise_OnStatusCallback(int status)
         {
             // The delegate is copied to a local first so that a handler removed on another thread
             // between the null test and the call cannot cause a NullReferenceException.
             StatusCallbackEventHandler handler = OnStatusCallback;
             if (handler != null)
-                handler(value0);
+                handler(status);
         }
 
         /// <summary>
