@@ -209,16 +209,13 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
         /// <param name="context">The specified context to run a script on the server.</param>
         unsafe public void SetScriptContext(ScriptContexts context)
         {
-            unsafe
-            {
-                int err;
+            int err;
 
-                // The enum is passed as its integer value, so Desktop sends 0 and FrontmostApp
-                // sends 1; any nonzero return becomes a typed exception.
-                err = clientObj->SetScriptContext((int)context);
-                if (err != 0)
-                    throw RemoteControlException.MakeException(err, "");
-            }
+            // The enum is passed as its integer value, so Desktop sends 0 and FrontmostApp
+            // sends 1; any nonzero return becomes a typed exception.
+            err = clientObj->SetScriptContext((int)context);
+            if (err != 0)
+                throw RemoteControlException.MakeException(err, "");
         }
 
         /// <summary>
@@ -351,19 +348,16 @@ namespace Ellalin.MetroproRemoteControl.Client.Interop
         /// </summary>
         unsafe public void WaitIdle(int timeoutMillisecs)
         {
-            unsafe
-            {
-                // A false return is turned into an exception carrying the fixed code 0x20000011
-                // rather than an error from the unmanaged call, so a timed-out wait is reported
-                // through the same factory as other failures.
-                bool res = clientObj->WaitIdle(timeoutMillisecs);
-                if (res == false)
-                    throw RemoteControlException.MakeException(0x20000011, "");
-                // Even when the server became idle in time, a script that ended abnormally while
-                // waiting is still reported here, so callers see script failures from WaitIdle as
-                // well as from RunScript.
-                CheckScriptError();
-            }
+            // A false return is turned into an exception carrying the fixed code 0x20000011
+            // rather than an error from the unmanaged call, so a timed-out wait is reported
+            // through the same factory as other failures.
+            bool res = clientObj->WaitIdle(timeoutMillisecs);
+            if (res == false)
+                throw RemoteControlException.MakeException(0x20000011, "");
+            // Even when the server became idle in time, a script that ended abnormally while
+            // waiting is still reported here, so callers see script failures from WaitIdle as
+            // well as from RunScript.
+            CheckScriptError();
         }
 
         /// <summary>
